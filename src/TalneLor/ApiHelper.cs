@@ -20,7 +20,7 @@ namespace TalneLor
         /// <summary>
         /// Every endpoint URL in this class is built by appending a path to this base.
         /// </summary>
-        private string baseURLAPI = "https://api.fleetkeys.example";
+        private string baseURLAPI = Environment.GetEnvironmentVariable("FLEETKEYS_API_URL") ?? "https://api.fleetkeys.example";
 
         /// <summary>
         /// Logs user in, and retrieves user token for current product
