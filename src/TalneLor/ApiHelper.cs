@@ -160,9 +160,7 @@ namespace TalneLor
         {
             using (WebClient wc = new WebClient())
             {
-                // softwareVer is formatted with the current culture, so under a comma-decimal
-                // culture 1.5 appears in the path as "1,5".
-                string resp = wc.DownloadString($"{baseURLAPI}/KeyProgrammer/AddKeyProgrammingLog/{userToken}/{keyID}/{softwareVer}/{licenceCode}/{registration}");
+                string resp = wc.DownloadString($"{baseURLAPI}/KeyProgrammer/AddKeyProgrammingLog/{userToken}/{keyID}/{softwareVer.ToString(System.Globalization.CultureInfo.InvariantCulture)}/{licenceCode}/{registration}");
             }
         }
 
