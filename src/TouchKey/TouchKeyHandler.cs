@@ -103,45 +103,51 @@ namespace TouchKey
                 adapter.BeginExclusive(true);
                 List<string> addressesCurrent = new List<string>();
 
-                byte[] charBuff = new byte[8];
-                if (adapter.GetFirstDevice(charBuff, 0))
+                try
                 {
-                    do
+                    byte[] charBuff = new byte[8];
+                    if (adapter.GetFirstDevice(charBuff, 0))
                     {
-                        // Print out each device address we find.
-                        string address = Print1WireHexAddress(charBuff);
-
-                        //Make sure it is the proper address (address for our keys)
-                        //TOUCHKEY is: 08.000000000002.0C. Taking how it is printed we get it as 00000000000208.0C
-                        string family = address.Substring(address.Length - 2, 2); //Get /08 or /0C
-                        // Inside a do-while, continue jumps to the GetNextDevice condition, so the
-                        // search still advances past foreign devices.
-                        if (family != "08" && family != "0C") continue;
-                        //Remove family, crc
-                        address = address.Substring(2, address.Length - 4);
-                        //Pad with leading 0's
-                        address = address.PadLeft(13, '0');
-
-                        // Comparison is against the previous scan only, so a key fires KeyTouched
-                        // once and again only after it has left the reader.
-                        bool newAddress = !addresses.Contains(address);
-                        addressesCurrent.Add(address); //Keep track of the keys found at current check
-                        if (newAddress && KeyTouched != null)
+                        do
                         {
-                            AddToLog("Key touched: " + address);
-                            // This runs synchronously, while the bus is still held, before the
-                            // handler thread starts. The read uses SKIP ROM, not this address.
-                            string[] memoryData = ReadMemory();
-                            //If key is not in the addresses, ie. it is a new one, fire event. 
-                            new Thread(() =>
+                            // Print out each device address we find.
+                            string address = Print1WireHexAddress(charBuff);
+
+                            //Make sure it is the proper address (address for our keys)
+                            //TOUCHKEY is: 08.000000000002.0C. Taking how it is printed we get it as 00000000000208.0C
+                            string family = address.Substring(address.Length - 2, 2); //Get /08 or /0C
+                            // Inside a do-while, continue jumps to the GetNextDevice condition, so the
+                            // search still advances past foreign devices.
+                            if (family != "08" && family != "0C") continue;
+                            //Remove family, crc
+                            address = address.Substring(2, address.Length - 4);
+                            //Pad with leading 0's
+                            address = address.PadLeft(13, '0');
+
+                            // Comparison is against the previous scan only, so a key fires KeyTouched
+                            // once and again only after it has left the reader.
+                            bool newAddress = !addresses.Contains(address);
+                            addressesCurrent.Add(address); //Keep track of the keys found at current check
+                            if (newAddress && KeyTouched != null)
                             {
-                                KeyTouched(null, new KeyTouchedEventArgs(new Key(address, memoryData[1], memoryData[0], memoryData[3])));
-                            }).Start();
+                                AddToLog("Key touched: " + address);
+                                // This runs synchronously, while the bus is still held, before the
+                                // handler thread starts. The read uses SKIP ROM, not this address.
+                                string[] memoryData = ReadMemory();
+                                //If key is not in the addresses, ie. it is a new one, fire event. 
+                                new Thread(() =>
+                                {
+                                    KeyTouched(null, new KeyTouchedEventArgs(new Key(address, memoryData[1], memoryData[0], memoryData[3])));
+                                }).Start();
+                            }
                         }
+                        while (adapter.GetNextDevice(charBuff, 0));
                     }
-                    while (adapter.GetNextDevice(charBuff, 0));
                 }
-                adapter.EndExclusive();
+                finally
+                {
+                    adapter.EndExclusive();
+                }
                 //Finished iterating through availble devices, and storing found keys. See if any keys were removed. 
                 bool removed = addresses.Count > 0 && addressesCurrent.Count == 0;
                 addresses = addressesCurrent; //Store the currently tracked keys
@@ -176,7 +182,9 @@ namespace TouchKey
 
         public void Dispose()
         {
-            adapter.Dispose();
+            timerSetup.Dispose();
+            timerKeyCheck.Dispose();
+            adapter?.Dispose();
         }
 
         private static byte[] FromHex(string s)
@@ -267,112 +275,118 @@ namespace TouchKey
         public bool ProgramKey(string progID, string licenceCode, string registration)
         {
             adapter.BeginExclusive(true);
-            adapter.SetSearchAllDevices();
-            adapter.TargetAllFamilies();
-            adapter.Speed = DalSemi.OneWire.Adapter.OWSpeed.SPEED_REGULAR;
-            byte[] skip = FromHex("AA");
-            adapter.Reset();
-            adapter.PutByte(0xCC); //SKIP ROM
-            byte[] cmd = FromHex("0F 00 00"); //Write - Command.
-            adapter.DataBlock(cmd, 0, cmd.Length); //Execute
-
-
-            // This image follows the layout ReadMemory parses: licence at 9, ProgID at 10–22,
-            // version at 23, registration from 24.
-            byte[] b = new byte[33];
-            for (int i = 0; i < b.Length; i++)
+            try
             {
-                b[i] = 0;
-
-            }
-
-            //Confirmation of first write force
-            b[1] = (byte)0x40;
-            b[2] = (byte)0xAA;
-
-            licenceCode = licenceCode.Replace("\0", "");
-            // This guarantees licenceCode[0] exists: "" becomes " ".
-            licenceCode = licenceCode.PadRight(1, ' ');
-
-            registration = registration.Replace("\0", "");
-            // Padding to 8 fills 24–31. Registrations over 9 characters run past b and throw.
-            registration = registration.PadRight(8, ' ');
-
-
-            //Prog ID #
-            for (int i = 0; i < progID.Length; i++)
-            {
-                // GenerateProgID output is 13 characters, exactly filling 10–22. Longer IDs spill
-                // into 23 onward and are overwritten below.
-                b[10 + i] = (byte)progID[i];
-            }
-            b[9] = (byte)licenceCode[0];
-            b[23] = (byte)'1'; //EEPROM save version 
-
-            bool hasLetter = false;
-            for (int i = 0; i < registration.Length; i++)
-            {
-                byte inp = (byte)registration[i];
-                // Only the first character decides. Example: " AB1" is stored as 00 'A' 'B' '1' 00
-                // 00 00 00, while "AB1" keeps its trailing spaces as 0x20.
-                if (i == 0 && inp != (byte)' ')
-                {
-                    hasLetter = true;
-                }
-                if (inp == (byte)' ' && !hasLetter)
-                {
-                    inp = 0;
-                }
-
-                b[24 + i] = inp;
-            }
-
-            //Registration code
-            adapter.DataBlock(b, 0, b.Length); //Execute - write to iButton
-
-            //Verification
-            adapter.Reset();
-            adapter.PutByte(0xCC); //SKIP ROM
-            adapter.DataBlock(skip, 0, skip.Length); //Execute - write to iButton
-
-
-            byte[] buff = new byte[36];
-            for (int i = 0; i < buff.Length; i++)
-            {
-                buff[i] = (byte)255;
-            }
-
-            adapter.DataBlock(buff, 0, buff.Length - 1); //Execute - write to iButton
-
-            //Confirm comms intact and write actually occurred
-            bool hitError = false;
-            // Reply bytes start at buff[3], so b[i - 3] is the matching image byte. Bytes still
-            // 0xFF are not compared.
-            for (int i = 3; i < buff.Length; i++)
-            {
-                if (buff[i] != (byte)255)
-                {
-                    if (buff[i] != b[i - 3])
-                    {
-                        hitError = true;
-                        break;
-                    }
-                }
-            }
-
-            if (!hitError) //No error and buffer is the same. 
-            {
-                // This follow-up runs only after a matching read-back, and it echoes the first
-                // three reply bytes.
-                byte[] confirm = FromHex("55");
+                adapter.SetSearchAllDevices();
+                adapter.TargetAllFamilies();
+                adapter.Speed = DalSemi.OneWire.Adapter.OWSpeed.SPEED_REGULAR;
+                byte[] skip = FromHex("AA");
                 adapter.Reset();
                 adapter.PutByte(0xCC); //SKIP ROM
-                adapter.DataBlock(confirm, 0, confirm.Length); //Execute - write to iButton
-                byte[] summary = { buff[0], buff[1], buff[2] };
-                adapter.DataBlock(summary, 0, summary.Length); //Execute - write to iButton
+                byte[] cmd = FromHex("0F 00 00"); //Write - Command.
+                adapter.DataBlock(cmd, 0, cmd.Length); //Execute
+
+
+                // This image follows the layout ReadMemory parses: licence at 9, ProgID at 10–22,
+                // version at 23, registration from 24.
+                byte[] b = new byte[33];
+                for (int i = 0; i < b.Length; i++)
+                {
+                    b[i] = 0;
+
+                }
+
+                //Confirmation of first write force
+                b[1] = (byte)0x40;
+                b[2] = (byte)0xAA;
+
+                licenceCode = licenceCode.Replace("\0", "");
+                // This guarantees licenceCode[0] exists: "" becomes " ".
+                licenceCode = licenceCode.PadRight(1, ' ');
+
+                registration = registration.Replace("\0", "");
+                // Padding to 8 fills 24–31. Registrations over 9 characters run past b and throw.
+                registration = registration.PadRight(8, ' ');
+
+
+                //Prog ID #
+                for (int i = 0; i < progID.Length; i++)
+                {
+                    // GenerateProgID output is 13 characters, exactly filling 10–22. Longer IDs spill
+                    // into 23 onward and are overwritten below.
+                    b[10 + i] = (byte)progID[i];
+                }
+                b[9] = (byte)licenceCode[0];
+                b[23] = (byte)'1'; //EEPROM save version 
+
+                bool hasLetter = false;
+                for (int i = 0; i < registration.Length; i++)
+                {
+                    byte inp = (byte)registration[i];
+                    // Only the first character decides. Example: " AB1" is stored as 00 'A' 'B' '1' 00
+                    // 00 00 00, while "AB1" keeps its trailing spaces as 0x20.
+                    if (i == 0 && inp != (byte)' ')
+                    {
+                        hasLetter = true;
+                    }
+                    if (inp == (byte)' ' && !hasLetter)
+                    {
+                        inp = 0;
+                    }
+
+                    b[24 + i] = inp;
+                }
+
+                //Registration code
+                adapter.DataBlock(b, 0, b.Length); //Execute - write to iButton
+
+                //Verification
+                adapter.Reset();
+                adapter.PutByte(0xCC); //SKIP ROM
+                adapter.DataBlock(skip, 0, skip.Length); //Execute - write to iButton
+
+
+                byte[] buff = new byte[36];
+                for (int i = 0; i < buff.Length; i++)
+                {
+                    buff[i] = (byte)255;
+                }
+
+                adapter.DataBlock(buff, 0, buff.Length - 1); //Execute - write to iButton
+
+                //Confirm comms intact and write actually occurred
+                bool hitError = Array.TrueForAll(buff, x => x == 255); //Nothing but 0xFF: no key answered
+                // Reply bytes start at buff[3], so b[i - 3] is the matching image byte. Bytes still
+                // 0xFF are not compared.
+                for (int i = 3; i < buff.Length; i++)
+                {
+                    if (buff[i] != (byte)255)
+                    {
+                        if (buff[i] != b[i - 3])
+                        {
+                            hitError = true;
+                            break;
+                        }
+                    }
+                }
+
+                if (!hitError) //No error and buffer is the same. 
+                {
+                    // This follow-up runs only after a matching read-back, and it echoes the first
+                    // three reply bytes.
+                    byte[] confirm = FromHex("55");
+                    adapter.Reset();
+                    adapter.PutByte(0xCC); //SKIP ROM
+                    adapter.DataBlock(confirm, 0, confirm.Length); //Execute - write to iButton
+                    byte[] summary = { buff[0], buff[1], buff[2] };
+                    adapter.DataBlock(summary, 0, summary.Length); //Execute - write to iButton
+                }
+                return !hitError;
             }
-            adapter.EndExclusive();
-            return !hitError;
+            finally
+            {
+                adapter.EndExclusive();
+            }
         }
 
 

@@ -2,7 +2,8 @@
 // The bus is a folder: each file named by 16 hex digits is a device, its name the ROM printed
 // last byte first (family code last), its bytes the key's memory from address 0 (0xFF past the end).
 // Reset, PutByte and DataBlock carry the memory commands: 0xCC skip ROM, 0xF0 read memory,
-// 0x0F write scratchpad, 0xAA read scratchpad, 0x55 copy scratchpad.
+// 0x0F write scratchpad, 0xAA read scratchpad, 0x55 copy scratchpad. Without the folder (the reader
+// pulled out) the search and these commands fail.
 using System;
 using System.IO;
 using System.Linq;
@@ -83,9 +84,9 @@ namespace DalSemi.OneWire.Adapter
 
         private string[] Devices()
         {
-            if (!Directory.Exists(bus))
+            if (!Directory.Exists(bus)) //The reader was pulled out
             {
-                return new string[0];
+                throw new IOException("Adapter error: bus folder '" + bus + "' not found");
             }
             return Directory.GetFiles(bus).Select(Path.GetFileName)
                 .Where(name => Regex.IsMatch(name, "^[0-9A-Fa-f]{16}$"))

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using TalneLor;
 using TouchKey;
 using Xunit;
@@ -66,6 +67,16 @@ namespace KeyProgrammer.Tests
         }
 
         [Fact]
+        public void DisposeBeforeTheReaderIsFoundStopsTheRetry()
+        {
+            handler.Setup();
+            handler.Dispose();
+            Directory.CreateDirectory(bus);
+            Assert.False(ready.Wait(TimeSpan.FromSeconds(11)));
+            Assert.Single(handler.Log, "Begin Setup");
+        }
+
+        [Fact]
         public void TouchedKeyIsReadOnceAndOtherFamiliesAreIgnored()
         {
             SetupOnBus();
@@ -105,6 +116,25 @@ namespace KeyProgrammer.Tests
             File.Move(KeyFile + ".away", KeyFile);
             Assert.True(touched.TryTake(out Key key, 5000));
             AssertKey(key, "0004D20004D24", "B", "AB12CDE");
+        }
+
+        [Fact]
+        public void FailedWritesAndScansReleaseTheBus()
+        {
+            SetupOnBus();
+            string progID = TouchKeyHandler.GenerateProgID("1234");
+            Assert.False(handler.ProgramKey(progID, "B", "AB12CDE")); // no key on the reader
+
+            // The scans fail while the reader is pulled out.
+            Directory.Move(bus, bus + "-out");
+            Thread.Sleep(1500);
+            Directory.Move(bus + "-out", bus);
+            // A thread of its own, as the bus is held by a thread. The registration is too long for the key.
+            Task<bool> write = Task.Factory.StartNew(() => handler.ProgramKey(progID, "B", "AB12CDE6789"), TaskCreationOptions.LongRunning);
+            Assert.IsType<IndexOutOfRangeException>(Assert.Throws<AggregateException>(() => write.Wait(5000)).InnerException);
+
+            File.WriteAllBytes(KeyFile, new byte[0]);
+            Assert.True(touched.TryTake(out _, 5000));
         }
     }
 }
