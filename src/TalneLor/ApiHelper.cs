@@ -78,8 +78,7 @@ namespace TalneLor
                 string resp = wc.UploadString(URI, json);
                 // The body must be a boolean literal such as "true" or "False". Any other text
                 // makes Convert.ToBoolean throw FormatException.
-                bool loggedIn = Convert.ToBoolean(resp);
-                return loggedIn;
+                return Convert.ToBoolean(resp);
             }
         }
 
@@ -152,7 +151,7 @@ namespace TalneLor
             {
                 // The body is discarded. A non-success status surfaces only as a WebException from
                 // DownloadString.
-                string resp = wc.DownloadString(baseURLAPI + "/KeyProgrammer/SetProgrammingComplete/" + userToken + "/" + keyID);
+                wc.DownloadString(baseURLAPI + "/KeyProgrammer/SetProgrammingComplete/" + userToken + "/" + keyID);
             }
         }
 
@@ -160,7 +159,7 @@ namespace TalneLor
         {
             using (WebClient wc = new WebClient())
             {
-                string resp = wc.DownloadString($"{baseURLAPI}/KeyProgrammer/AddKeyProgrammingLog/{userToken}/{keyID}/{softwareVer.ToString(System.Globalization.CultureInfo.InvariantCulture)}/{licenceCode}/{registration}");
+                wc.DownloadString($"{baseURLAPI}/KeyProgrammer/AddKeyProgrammingLog/{userToken}/{keyID}/{softwareVer.ToString(System.Globalization.CultureInfo.InvariantCulture)}/{licenceCode}/{registration}");
             }
         }
 
