@@ -46,10 +46,10 @@ namespace TouchKey
             //Initialise timer
             timerSetup.AutoReset = false;
             // Only the retry timer is wired here. Nothing is scanned until a caller invokes Setup.
-            timerSetup.Elapsed += timer_Elapsed;
+            timerSetup.Elapsed += timerSetup_Elapsed;
         }
 
-        void timer_Elapsed(object sender, ElapsedEventArgs e)
+        void timerSetup_Elapsed(object sender, ElapsedEventArgs e)
         {
             Setup();
         }
@@ -224,7 +224,7 @@ namespace TouchKey
             byte[] buff = new byte[33];
             for (int i = 0; i < buff.Length; i++)
             {
-                buff[i] = (byte)255;
+                buff[i] = 255;
             }
 
             // Each 0xFF sent clocks one byte back into the buffer. Index 32 is never exchanged,
@@ -232,12 +232,10 @@ namespace TouchKey
             adapter.DataBlock(buff, 0, buff.Length - 1);
 
             string[] retval = { "", "", "", "" };
-            string line = String.Empty;
 
             for (int i = 0; i < buff.Length; i++)
             {
                 byte b = buff[i];
-                line += "   " + i.ToString() + ": " + b.ToString();
                 // A byte of 0xFF counts as unwritten and adds no character.
                 if (b == 0xFF) continue;
                 if (i == 9) //Licence Code
@@ -279,7 +277,7 @@ namespace TouchKey
             {
                 adapter.SetSearchAllDevices();
                 adapter.TargetAllFamilies();
-                adapter.Speed = DalSemi.OneWire.Adapter.OWSpeed.SPEED_REGULAR;
+                adapter.Speed = OWSpeed.SPEED_REGULAR;
                 byte[] skip = FromHex("AA");
                 adapter.Reset();
                 adapter.PutByte(0xCC); //SKIP ROM
@@ -297,8 +295,8 @@ namespace TouchKey
                 }
 
                 //Confirmation of first write force
-                b[1] = (byte)0x40;
-                b[2] = (byte)0xAA;
+                b[1] = 0x40;
+                b[2] = 0xAA;
 
                 licenceCode = licenceCode.Replace("\0", "");
                 // This guarantees licenceCode[0] exists: "" becomes " ".
@@ -325,11 +323,11 @@ namespace TouchKey
                     byte inp = (byte)registration[i];
                     // Only the first character decides. Example: " AB1" is stored as 00 'A' 'B' '1' 00
                     // 00 00 00, while "AB1" keeps its trailing spaces as 0x20.
-                    if (i == 0 && inp != (byte)' ')
+                    if (i == 0 && inp != ' ')
                     {
                         hasLetter = true;
                     }
-                    if (inp == (byte)' ' && !hasLetter)
+                    if (inp == ' ' && !hasLetter)
                     {
                         inp = 0;
                     }
@@ -349,7 +347,7 @@ namespace TouchKey
                 byte[] buff = new byte[36];
                 for (int i = 0; i < buff.Length; i++)
                 {
-                    buff[i] = (byte)255;
+                    buff[i] = 255;
                 }
 
                 adapter.DataBlock(buff, 0, buff.Length - 1); //Execute - write to iButton
@@ -360,7 +358,7 @@ namespace TouchKey
                 // 0xFF are not compared.
                 for (int i = 3; i < buff.Length; i++)
                 {
-                    if (buff[i] != (byte)255)
+                    if (buff[i] != 255)
                     {
                         if (buff[i] != b[i - 3])
                         {
